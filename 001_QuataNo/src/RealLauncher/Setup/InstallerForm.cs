@@ -365,7 +365,7 @@ internal sealed class InstallerForm : Form
         {
             await InstallerEngine.InstallAsync(
                 _desktopShortcut.Checked,
-                progress);
+                progress, CancellationToken.None);
             // Cleared before any Close call below; otherwise FormClosing would cancel that close.
             _installationInProgress = false;
             _installed = true;
