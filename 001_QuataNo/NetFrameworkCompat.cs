@@ -19,9 +19,10 @@ namespace System
         {
             /// <summary>
             /// The entry assembly's own file: under Mono the process is the mono binary, but the
-            /// program copies and restarts itself.
+            /// program copies and restarts itself. Hosted by another program, it is this assembly.
             /// </summary>
-            public static string? ProcessPath => Assembly.GetEntryAssembly()?.Location;
+            public static string? ProcessPath =>
+                (Assembly.GetEntryAssembly() ?? typeof(NetFrameworkCompat).Assembly).Location;
         }
 
         public static void ReadExactly(this Stream stream, byte[] buffer)
