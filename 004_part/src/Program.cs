@@ -100,7 +100,7 @@ static async Task<int> Run(string[] args)
         await Console.Out.WriteLineAsync(JsonSerializer.Serialize(new { ticket = encoded, installPath = recorded }));
         await Console.Out.FlushAsync();
 
-        var readTask = Console.In.ReadLineAsync();
+        var readTask = Task.Run(() => Console.In.ReadLineAsync());
         // A launcher reply or a 45-second wait keeps the ticket uncancelled; if the wait times
         // out, the catch prints an error after the JSON line.
         await readTask.WaitAsync(TimeSpan.FromSeconds(45));
