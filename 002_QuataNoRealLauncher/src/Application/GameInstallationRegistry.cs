@@ -1,6 +1,8 @@
 using QuataNo.RealLauncher.Shared;
 using System.Text.Json;
 namespace QuataNo.RealLauncher.Application;
+public sealed record RegisteredGameInstallation(string GameKey, string Title, string Root);
+
 public sealed class GameInstallationRegistry
 {
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { WriteIndented = true };

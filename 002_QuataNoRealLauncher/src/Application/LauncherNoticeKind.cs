@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Microsoft.Web.WebView2.Core;
 using QuataNo.RealLauncher.Update;
 
 namespace QuataNo.RealLauncher.Application;

@@ -2,8 +2,6 @@ using QuataNo.RealLauncher.Domain;
 
 namespace QuataNo.RealLauncher.Application;
 
-public enum LauncherNoticeKind { Maintenance, NewGame }
-
 public sealed record LauncherNotice(LauncherNoticeKind Kind, string Title, string Message);
 
 public sealed record LauncherNoticeState

@@ -4,6 +4,8 @@ namespace QuataNo.RealLauncher.Application
 {
     public sealed record LauncherUserSettings
     {
+        public const int CurrentSchemaVersion = 1;
+
         /// <summary>
         /// Stored alongside the other values so a stored copy can be told apart from a later
         /// layout.
