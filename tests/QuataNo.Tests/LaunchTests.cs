@@ -1,0 +1,109 @@
+using System.Text.Json;
+using QuataNo.RealLauncher.Application;
+using QuataNo.RealLauncher.Contracts;
+using QuataNo.RealLauncher.Infrastructure.Platform;
+using QuataNo.RealLauncher.Infrastructure.Security;
+using QuataNo.RealLauncher.Infrastructure.Services;
+using QuataNo.RealLauncher.Update;
+
+namespace QuataNo.Tests;
+
+/// <summary>
+/// Launches from the launcher's command line to a started game stand-in. These share the
+/// update-settings.json beside the app, so they run one after another in this class.
+/// </summary>
+public sealed class LaunchTests
+{
+    private static readonly string SettingsPath = Path.Combine(AppContext.BaseDirectory, "update-settings.json");
+
+    private static void GameAuthenticode(bool required) =>
+        File.WriteAllText(SettingsPath, JsonSerializer.Serialize(new { requireGameAuthenticode = required }));
+
+    private static string InstallGame(string folder, string name = "Spacewar.exe")
+    {
+        Directory.CreateDirectory(folder);
+        var path = Path.Combine(folder, name);
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "game-standin.exe"), path, true);
+        return path;
+    }
+
+    private static async Task<string> GameOutputAsync(string output)
+    {
+        for (var i = 0; i < 100 && !(File.Exists(output) && File.ReadAllText(output).Contains("envelope")); i++) await Task.Delay(100);
+        return File.ReadAllText(output);
+    }
+
+    [Fact]
+    public async Task SteamStoreLaunchLinksThenLaunchesWithALaunchCodeAndRevokesAfterExit()
+    {
+        GameAuthenticode(false);
+        await using var backend = await RunningBackend.StartAsync();
+        var library = SteamHelperTests.MakeLibrary(480, "Spacewar");
+        InstallGame(Path.Combine(library, "steamapps", "common", "Spacewar"));
+        var output = Path.Combine(library, "game-output.txt");
+        Environment.SetEnvironmentVariable("SteamAppId", "480");
+        Environment.SetEnvironmentVariable("STEAM_LIBRARY_PATH", library);
+        Environment.SetEnvironmentVariable("GAME_OUTPUT", output);
+        var platform = new QuataNoPlatformClient(backend.Options);
+        var sessions = backend.Sessions(new RefreshTokenStore(Directory.CreateTempSubdirectory("session-").FullName, false));
+        var coordinator = new StoreLaunchCoordinator(platform, sessions,
+            new GameInstallationService(new GameLaunchOrchestrator(backend.Options, sessions, platform)));
+        var arguments = StoreLaunchArguments.Parse(["--game=spacewar", "--distribution=steam", "--game-arg=-lang=ko"])!;
+
+        await coordinator.ActivateAsync(arguments);
+        Assert.Equal("LINK_REQUIRED", coordinator.State.Stage);
+        Assert.Null(coordinator.State.AccountName);
+        await sessions.LoginAsync(new LoginPayload("player@example.com", "correct horse", false), default);
+        Assert.Equal("Player One", coordinator.State.AccountName);
+        Assert.Equal("RUNNING", (await coordinator.CompleteLinkAsync()).Stage);
+        var first = await GameOutputAsync(output);
+        File.Delete(output);
+
+        // Linked now: the next activation launches straight away.
+        await coordinator.ActivateAsync(arguments);
+        Assert.Equal("RUNNING", coordinator.State.Stage);
+        var game = await GameOutputAsync(output);
+        Assert.Contains("SteamAppId: 480", game);
+        Assert.Contains("arg: -windowed\narg: -lang=ko\n", game);
+        var envelope = JsonDocument.Parse(game[(game.IndexOf("envelope: ") + 10)..]).RootElement;
+        Assert.Equal(2, envelope.GetProperty("version").GetInt32());
+        Assert.Equal(backend.Options.ApiBaseUrl.AbsoluteUri, envelope.GetProperty("apiBaseUrl").GetString());
+        Assert.DoesNotContain(envelope.GetProperty("launchCode").GetString()!, first);
+    }
+
+    [Fact]
+    public async Task CatalogueLaunchServesOnlyTheAuthenticationExecutable()
+    {
+        GameAuthenticode(false);
+        await using var backend = await RunningBackend.StartAsync();
+        var platform = new QuataNoPlatformClient(backend.Options);
+        var sessions = backend.Sessions(new RefreshTokenStore(Directory.CreateTempSubdirectory("session-").FullName, false));
+        await sessions.LoginAsync(new LoginPayload("player@example.com", "correct horse", false), default);
+        var root = Directory.CreateTempSubdirectory("catalogue-").FullName;
+        var output = Path.Combine(root, "game-output.txt");
+        Environment.SetEnvironmentVariable("GAME_OUTPUT", output);
+        var executable = InstallGame(root);
+        var orchestrator = new GameLaunchOrchestrator(backend.Options, sessions, platform);
+
+        var session = await orchestrator.StartAsync("spacewar", executable, root, new GameLaunchPolicy { AllowedUserArguments = ["-lang"] }, default, arguments: ["-lang=en"]);
+        await session.Completion;
+        Assert.Contains("\"launchCode\"", await GameOutputAsync(output));
+        File.Delete(output);
+
+        // The game is not the authentication executable the policy names: it gets no code.
+        InstallGame(Path.Combine(root, "auth"), "Auth.exe");
+        var failures = new List<string>();
+        Environment.SetEnvironmentVariable("GAME_WAIT_MS", "300");
+        session = await orchestrator.StartAsync("spacewar", executable, root, new GameLaunchPolicy { AuthenticationExecutables = ["auth/Auth.exe"], BootstrapGraceSeconds = 1 }, default);
+        session.AuthenticationFailed += failures.Add;
+        await session.Completion;
+        Environment.SetEnvironmentVariable("GAME_WAIT_MS", null);
+        Assert.DoesNotContain("launchCode", File.ReadAllText(output));
+        Assert.Single(failures);
+
+        await Assert.ThrowsAsync<InvalidDataException>(() => orchestrator.StartAsync("spacewar", executable, root, new GameLaunchPolicy(), default, arguments: ["-QuataNoLaunchPipe=x"]));
+        await Assert.ThrowsAsync<InvalidDataException>(() => orchestrator.StartAsync("spacewar", executable, root, new GameLaunchPolicy(), default, arguments: ["-unknown"]));
+        GameAuthenticode(true);
+        await Assert.ThrowsAsync<UpdateSecurityException>(() => orchestrator.StartAsync("spacewar", executable, root, new GameLaunchPolicy(), default));
+    }
+}
