@@ -16,6 +16,9 @@ public sealed class LaunchTests
 {
     private static readonly string SettingsPath = Path.Combine(AppContext.BaseDirectory, "update-settings.json");
 
+    static LaunchTests() =>
+        Environment.SetEnvironmentVariable("REGISTRY_STANDIN_ROOT", Directory.CreateTempSubdirectory("registry-").FullName);
+
     private static void GameAuthenticode(bool required) =>
         File.WriteAllText(SettingsPath, JsonSerializer.Serialize(new { requireGameAuthenticode = required }));
 
@@ -105,5 +108,56 @@ public sealed class LaunchTests
         await Assert.ThrowsAsync<InvalidDataException>(() => orchestrator.StartAsync("spacewar", executable, root, new GameLaunchPolicy(), default, arguments: ["-unknown"]));
         GameAuthenticode(true);
         await Assert.ThrowsAsync<UpdateSecurityException>(() => orchestrator.StartAsync("spacewar", executable, root, new GameLaunchPolicy(), default));
+    }
+
+    [Fact]
+    public async Task EpicLaunchFindsItsInstallThroughTheRegistryAndRefusesTwo()
+    {
+        GameAuthenticode(false);
+        await using var backend = await RunningBackend.StartAsync();
+        var epicData = Directory.CreateTempSubdirectory("epic-").FullName;
+        using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Epic Games\EpicGamesLauncher"))
+            key.SetValue("AppDataPath", epicData);
+        var manifests = Directory.CreateDirectory(Path.Combine(epicData, "Manifests")).FullName;
+        void Manifest(string name, string location) => File.WriteAllText(Path.Combine(manifests, name), JsonSerializer.Serialize(new
+        {
+            AppName = "spacewarArtifact", CatalogNamespace = "quatano", CatalogItemId = "item-1", InstallLocation = location,
+        }));
+        var install = Path.Combine(epicData, "Spacewar");
+        InstallGame(install);
+        Manifest("a.item", install);
+        var output = Path.Combine(epicData, "game-output.txt");
+        Environment.SetEnvironmentVariable("GAME_OUTPUT", output);
+        var platform = new QuataNoPlatformClient(backend.Options);
+        var sessions = backend.Sessions(new RefreshTokenStore(Directory.CreateTempSubdirectory("session-").FullName, false));
+        await sessions.LoginAsync(new LoginPayload("player@example.com", "correct horse", false), default);
+        var coordinator = new StoreLaunchCoordinator(platform, sessions,
+            new GameInstallationService(new GameLaunchOrchestrator(backend.Options, sessions, platform)));
+        var arguments = StoreLaunchArguments.Parse(["-AUTH_PASSWORD=exchange-code-0001", "-AUTH_TYPE=exchangecode", "-epicapp=spacewarArtifact", "--game=spacewar", "--distribution=epic"])!;
+
+        await coordinator.ActivateAsync(arguments);
+        Assert.Equal("LINK_REQUIRED", coordinator.State.Stage);
+        Assert.Equal("RUNNING", (await coordinator.CompleteLinkAsync()).Stage);
+        Assert.Contains("\"launchCode\"", await GameOutputAsync(output));
+
+        var other = Path.Combine(epicData, "Spacewar2");
+        InstallGame(other);
+        Manifest("b.item", other);
+        await coordinator.ActivateAsync(arguments);
+        Assert.Equal("FAILED", coordinator.State.Stage);
+        Assert.Equal("Epic 설치를 하나로 확인할 수 없습니다. 스토어의 설치 경로를 지정해 주세요.", coordinator.State.Message);
+    }
+
+    [Fact]
+    public void RefreshPublisherRewritesAnExistingUninstallKeyOnly()
+    {
+        const string keyPath = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\RealLauncher";
+        QuataNo.RealLauncher.Shared.UninstallRegistration.RefreshPublisher();
+        Assert.Null(Microsoft.Win32.Registry.CurrentUser.OpenSubKey(keyPath));
+        using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(keyPath))
+            key.SetValue("Publisher", "Old Publisher");
+        QuataNo.RealLauncher.Shared.UninstallRegistration.RefreshPublisher();
+        using var refreshed = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(keyPath);
+        Assert.Equal("QuataNo, Inc.", refreshed!.GetValue("Publisher"));
     }
 }
