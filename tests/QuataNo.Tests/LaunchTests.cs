@@ -12,6 +12,7 @@ namespace QuataNo.Tests;
 /// Launches from the launcher's command line to a started game stand-in. These share the
 /// update-settings.json beside the app, so they run one after another in this class.
 /// </summary>
+[Collection("launcher data")]
 public sealed class LaunchTests
 {
     private static readonly string SettingsPath = Path.Combine(AppContext.BaseDirectory, "update-settings.json");
