@@ -161,4 +161,58 @@ public sealed class LaunchTests
         using var refreshed = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(keyPath);
         Assert.Equal("QuataNo, Inc.", refreshed!.GetValue("Publisher"));
     }
+
+    [Fact]
+    public async Task FailuresEndWithTheirOwnMessages()
+    {
+        GameAuthenticode(false);
+        await using var backend = await RunningBackend.StartAsync();
+        var library = SteamHelperTests.MakeLibrary(480, "Spacewar");
+        var executable = InstallGame(Path.Combine(library, "steamapps", "common", "Spacewar"));
+        Environment.SetEnvironmentVariable("STEAM_LIBRARY_PATH", library);
+        Environment.SetEnvironmentVariable("GAME_OUTPUT", Path.Combine(library, "game-output.txt"));
+        var platform = new QuataNoPlatformClient(backend.Options);
+        var sessions = backend.Sessions(new RefreshTokenStore(Directory.CreateTempSubdirectory("session-").FullName, false));
+        var installations = new GameInstallationService(new GameLaunchOrchestrator(backend.Options, sessions, platform));
+        async Task<StoreLaunchState> Activate(params string[] arguments)
+        {
+            var coordinator = new StoreLaunchCoordinator(platform, sessions, installations);
+            await coordinator.ActivateAsync(StoreLaunchArguments.Parse(arguments)!);
+            return coordinator.State;
+        }
+
+        Assert.Equal("이 게임의 스토어 배포 설정이 준비되지 않았습니다.", (await Activate("--game=unknown", "--distribution=steam")).Message);
+        Assert.Equal("이 게임의 스토어 배포 설정이 준비되지 않았습니다.", (await Activate("--game=closed", "--distribution=steam")).Message);
+        Environment.SetEnvironmentVariable("SteamAppId", "481");
+        var helperError = await Activate("--game=spacewar", "--distribution=steam");
+        Assert.Equal(("FAILED", "Steam 인증을 완료하지 못했습니다. Steam에서 다시 실행해 주세요."), (helperError.Stage, helperError.Message));
+        Environment.SetEnvironmentVariable("SteamAppId", "480");
+
+        // A pending link ignores a second activation.
+        var coordinator = new StoreLaunchCoordinator(platform, sessions, installations);
+        var steam = StoreLaunchArguments.Parse(["--game=spacewar", "--distribution=steam"])!;
+        await coordinator.ActivateAsync(steam);
+        await coordinator.ActivateAsync(StoreLaunchArguments.Parse(["--game=unknown", "--distribution=steam"])!);
+        Assert.Equal(("LINK_REQUIRED", "Spacewar"), (coordinator.State.Stage, coordinator.State.GameTitle));
+        Assert.Equal("IDLE", coordinator.Dismiss().Stage);
+
+        Assert.Equal("게임 실행 파일이 스토어 설치 경로 밖에 있습니다.", Assert.Throws<InvalidDataException>(() => StoreInstallation.ResolveExecutable(Path.Combine(library, "steamapps", "common", "Spacewar"), "../Spacewar/../../x.exe")).Message);
+        Assert.Equal("스토어 실행 인수가 중복되었습니다.", Assert.Throws<ArgumentException>(() => StoreLaunchArguments.Parse(["--game=a", "--game=b", "--distribution=steam"])).Message);
+        Assert.Equal("실행 인수가 너무 깁니다.", Assert.Throws<ArgumentException>(() => StoreLaunchArguments.Parse([.. Enumerable.Repeat("-x", 65)])).Message);
+
+        Environment.SetEnvironmentVariable("GAME_STAY_SECONDS", "3");
+        try
+        {
+            await sessions.LoginAsync(new LoginPayload("player@example.com", "correct horse", false), default);
+            var first = await installations.LaunchAsync("spacewar", executable, Path.GetDirectoryName(executable)!, new GameLaunchPolicy(), default);
+            Assert.Equal("이 게임은 이미 실행 중입니다.", (await Assert.ThrowsAsync<InvalidOperationException>(() =>
+                installations.LaunchAsync("spacewar", executable, Path.GetDirectoryName(executable)!, new GameLaunchPolicy(), default))).Message);
+            var second = await installations.LaunchAsync("spacewar", executable, Path.GetDirectoryName(executable)!, new GameLaunchPolicy { AllowMultipleInstances = true }, default);
+            await Task.WhenAll(first.Completion, second.Completion);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("GAME_STAY_SECONDS", null);
+        }
+    }
 }
