@@ -13,11 +13,7 @@ public sealed class WebsiteNewsService
 
     public WebsiteNewsService(LauncherOptions options, HttpMessageHandler? handler = null)
     {
-        _httpClient = new HttpClient(handler ?? new HttpClientHandler { AllowAutoRedirect = false })
-        {
-            BaseAddress = ApiAddress.Validate(options.WebsiteUrl, options.AllowInsecureLoopback),
-            Timeout = TimeSpan.FromSeconds(15),
-        };
+        _httpClient = ServiceHttp.CreateClient(options.WebsiteUrl, options, handler);
     }
 
     public async Task<IReadOnlyList<LauncherNewsItem>> GetLatestAsync(int count, CancellationToken cancellationToken)

@@ -24,12 +24,7 @@ public sealed class QuataNoPlatformClient
 
     public QuataNoPlatformClient(LauncherOptions options, HttpMessageHandler? handler = null)
     {
-        _httpClient = new HttpClient(handler ?? new HttpClientHandler { AllowAutoRedirect = false })
-        {
-            BaseAddress = ApiAddress.Validate(options.ApiBaseUrl, options.AllowInsecureLoopback),
-            Timeout = TimeSpan.FromSeconds(15),
-        };
-        _httpClient.DefaultRequestHeaders.UserAgent.ParseAdd($"RealLauncher/{options.LauncherVersion}");
+        _httpClient = ServiceHttp.CreateClient(options.ApiBaseUrl, options, handler);
     }
 
     /// <summary>Null when the catalogue has no such game.</summary>

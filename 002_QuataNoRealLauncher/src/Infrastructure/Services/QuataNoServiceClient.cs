@@ -24,12 +24,7 @@ public sealed class QuataNoServiceClient
 
     public QuataNoServiceClient(LauncherOptions options, HttpMessageHandler? handler = null)
     {
-        _httpClient = new HttpClient(handler ?? new HttpClientHandler { AllowAutoRedirect = false })
-        {
-            BaseAddress = ApiAddress.Validate(options.ApiBaseUrl, options.AllowInsecureLoopback),
-            Timeout = TimeSpan.FromSeconds(15),
-        };
-        _httpClient.DefaultRequestHeaders.UserAgent.ParseAdd($"RealLauncher/{options.LauncherVersion}");
+        _httpClient = ServiceHttp.CreateClient(options.ApiBaseUrl, options, handler);
     }
 
     public Task<AuthTokens> LoginAsync(string email, string password, CancellationToken cancellationToken) =>
@@ -98,15 +93,21 @@ public sealed class QuataNoServiceClient
 }
 
 /// <summary>
-/// The clients' rule for service addresses: HTTPS, or plain HTTP to a loopback address when
-/// LauncherOptions.AllowInsecureLoopback is set.
+/// The clients' HTTP client. Service addresses are HTTPS, or plain HTTP to a loopback address when
+/// LauncherOptions.AllowInsecureLoopback is set; redirects are not followed.
 /// </summary>
-internal static class ApiAddress
+internal static class ServiceHttp
 {
-    public static Uri Validate(Uri address, bool allowInsecureLoopback)
+    public static HttpClient CreateClient(Uri address, LauncherOptions options, HttpMessageHandler? handler)
     {
-        if (address.Scheme == Uri.UriSchemeHttps || allowInsecureLoopback && address.Scheme == Uri.UriSchemeHttp && address.IsLoopback)
-            return address.AbsoluteUri.EndsWith('/') ? address : new Uri(address.AbsoluteUri + "/");
-        throw new InvalidOperationException("서버 주소는 HTTPS여야 합니다: " + address);
+        if (address.Scheme != Uri.UriSchemeHttps && !(options.AllowInsecureLoopback && address.Scheme == Uri.UriSchemeHttp && address.IsLoopback))
+            throw new InvalidOperationException("서버 주소는 HTTPS여야 합니다: " + address);
+        var client = new HttpClient(handler ?? new HttpClientHandler { AllowAutoRedirect = false })
+        {
+            BaseAddress = address.AbsoluteUri.EndsWith('/') ? address : new Uri(address.AbsoluteUri + "/"),
+            Timeout = TimeSpan.FromSeconds(15),
+        };
+        client.DefaultRequestHeaders.UserAgent.ParseAdd($"RealLauncher/{options.LauncherVersion}");
+        return client;
     }
 }
