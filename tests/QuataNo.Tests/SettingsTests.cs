@@ -1,7 +1,10 @@
 using QuataNo.RealLauncher.Application;
+using QuataNo.RealLauncher.Shared;
 
 namespace QuataNo.Tests;
 
+/// <summary>Reads the launcher's legacy data folder, which the shared data tests delete.</summary>
+[Collection("launcher data")]
 public sealed class SettingsTests
 {
     private static LauncherSettingsService Service(string folder) => new(folder, migrateLegacyData: false, manageStartupRegistration: false);
@@ -65,5 +68,21 @@ public sealed class SettingsTests
         };
         Assert.Equal(message, Assert.Throws<ArgumentException>(() => service.Update(requested)).Message);
         Assert.False(File.Exists(service.SettingsPath));
+    }
+
+    [Fact]
+    public void LegacySettingsAreCopiedAndTheOldWindowPlacementMerged()
+    {
+        var legacy = Directory.CreateDirectory(LauncherDataPaths.LegacyDirectories[0]).FullName;
+        File.WriteAllText(Path.Combine(legacy, "settings.json"), """{ "uiScalePercent": 90, "language": "en-US" }""");
+        var folder = Directory.CreateTempSubdirectory("settings-").FullName;
+        File.WriteAllText(Path.Combine(folder, "ai-window-placement.json"), """{ "left": 5, "top": 6 }""");
+        var migrated = new LauncherSettingsService(folder, migrateLegacyData: true, manageStartupRegistration: false).Current;
+        Assert.Equal((90, "en-US", 5.0, 6.0), (migrated.UiScalePercent, migrated.Language, migrated.AiWindowLeft!.Value, migrated.AiWindowTop!.Value));
+        Assert.True(File.Exists(Path.Combine(legacy, "settings.json")));
+        Assert.False(File.Exists(Path.Combine(folder, "ai-window-placement.json")));
+        File.WriteAllText(Path.Combine(folder, "settings.json"), "{ broken");
+        Assert.Equal(100, new LauncherSettingsService(folder, migrateLegacyData: true, manageStartupRegistration: false).Current.UiScalePercent);
+        Directory.Delete(legacy, true);
     }
 }
