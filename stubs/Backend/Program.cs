@@ -34,7 +34,6 @@ public sealed class BackendState
     public readonly ConcurrentDictionary<string, string> StoreLinks = new();
     public readonly ConcurrentDictionary<string, (string StoreAccount, string GameKey, string DeviceKey)> Challenges = new();
     public readonly ConcurrentDictionary<string, (string AccountId, string GameKey)> Grants = new();
-    public readonly ConcurrentDictionary<string, string> LaunchCodes = new();
     public readonly ConcurrentDictionary<string, (long Revision, JsonArray Lines, JsonArray Favorites)> Customers = new();
 
     public BackendState(JsonObject seed, TimeSpan accessTokenLifetime)
@@ -151,23 +150,23 @@ public static class Backend
             var header = context.Request.Headers.Authorization.ToString();
             if (!header.StartsWith("Bearer ") || !state.Grants.TryGetValue(header[7..], out var grant))
                 return Error(401, "INVALID_GRANT", "스토어 세션이 유효하지 않습니다.");
-            return LaunchCode(grant.GameKey, body);
+            return LaunchCode(body);
         });
         app.MapPost(Paths.LaunchSessions, (string gameKey, JsonObject body, HttpContext context) =>
         {
             if (state.Caller(context) is null) return Error(401, "UNAUTHORIZED", "로그인이 필요합니다.");
-            return state.Game(gameKey) is null ? Error(404, "GAME_NOT_FOUND", "게임을 찾을 수 없습니다.") : LaunchCode(gameKey, body);
+            return state.Game(gameKey) is null ? Error(404, "GAME_NOT_FOUND", "게임을 찾을 수 없습니다.") : LaunchCode(body);
         });
         app.MapGet(Paths.News, (int? limit) => Results.Json(state.Seed["news"]!.AsArray().Take(limit ?? 20)));
 
         app.MapGet(Paths.Shop, () => Results.Json(new { products = state.Seed["products"] }));
         app.MapGet(Paths.Shop + "/customer/overview", (HttpContext context) =>
-            ShopCustomer(context) is { } id ? Results.Json(new { accountId = id, favorites = Customer(id).Favorites }) : Error(401, "UNAUTHORIZED", "로그인이 필요합니다."));
+            state.Caller(context) is { } id ? Results.Json(new { accountId = id, favorites = Customer(id).Favorites }) : Error(401, "UNAUTHORIZED", "로그인이 필요합니다."));
         app.MapGet(Paths.Shop + "/customer/cart", (HttpContext context) =>
-            ShopCustomer(context) is { } id ? Cart(id) : Error(401, "UNAUTHORIZED", "로그인이 필요합니다."));
+            state.Caller(context) is { } id ? Cart(id) : Error(401, "UNAUTHORIZED", "로그인이 필요합니다."));
         app.MapPost(Paths.Shop + "/customer/cart", (JsonObject body, HttpContext context) =>
         {
-            if (ShopCustomer(context) is not { } id) return Error(401, "UNAUTHORIZED", "로그인이 필요합니다.");
+            if (state.Caller(context) is not { } id) return Error(401, "UNAUTHORIZED", "로그인이 필요합니다.");
             var customer = Customer(id);
             var productId = (string?)body["line"]?["id"];
             if ((long?)body["revision"] != customer.Revision) return Error(409, "CART_REVISION_CONFLICT", "쇼핑백이 다른 곳에서 변경되었습니다.");
@@ -186,7 +185,7 @@ public static class Backend
         });
         app.MapPost(Paths.Shop + "/customer/profile", (JsonObject body, HttpContext context) =>
         {
-            if (ShopCustomer(context) is not { } id) return Error(401, "UNAUTHORIZED", "로그인이 필요합니다.");
+            if (state.Caller(context) is not { } id) return Error(401, "UNAUTHORIZED", "로그인이 필요합니다.");
             var productId = (string?)body["productId"];
             if ((string?)body["type"] != "toggle-favorite" || !Products().Contains(productId)) return Error(400, "INVALID_REQUEST", "요청이 올바르지 않습니다.");
             var favorites = Customer(id).Favorites;
@@ -203,16 +202,13 @@ public static class Backend
             return Results.Json(new { status = "GRANTED", grantToken = grant, expiresInSeconds = 600, challengeToken = (string?)null });
         }
 
-        IResult LaunchCode(string gameKey, JsonObject body)
+        IResult LaunchCode(JsonObject body)
         {
             if (string.IsNullOrWhiteSpace((string?)body["deviceKeyThumbprint"]) || body["launcherInstanceId"] is null)
                 return Error(400, "INVALID_LAUNCH_REQUEST", "실행 요청이 올바르지 않습니다.");
-            var code = BackendState.NewToken();
-            state.LaunchCodes[code] = gameKey;
-            return Results.Json(new { launchCode = code, expiresInSeconds = 120 });
+            return Results.Json(new { launchCode = BackendState.NewToken(), expiresInSeconds = 120 });
         }
 
-        string? ShopCustomer(HttpContext context) => state.Caller(context);
         (long Revision, JsonArray Lines, JsonArray Favorites) Customer(string id) => state.Customers.GetOrAdd(id, _ => (0, new JsonArray(), new JsonArray()));
         IResult Cart(string id) { var c = Customer(id); return Results.Json(new { revision = c.Revision, lines = c.Lines }); }
         HashSet<string?> Products() => state.Seed["products"]!.AsArray().Select(p => (string?)p!["id"]).ToHashSet();
