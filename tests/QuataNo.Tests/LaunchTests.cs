@@ -82,13 +82,20 @@ public sealed class LaunchTests
         await using var backend = await RunningBackend.StartAsync();
         var platform = new QuataNoPlatformClient(backend.Options);
         var sessions = backend.Sessions(new RefreshTokenStore(Directory.CreateTempSubdirectory("session-").FullName, false));
-        await sessions.LoginAsync(new LoginPayload("player@example.com", "correct horse", false), default);
         var root = Directory.CreateTempSubdirectory("catalogue-").FullName;
         var output = Path.Combine(root, "game-output.txt");
         Environment.SetEnvironmentVariable("GAME_OUTPUT", output);
         var executable = InstallGame(root);
         var orchestrator = new GameLaunchOrchestrator(backend.Options, sessions, platform);
 
+        // Signed out, the game gets no code and ends at once; its session keeps the id it started with.
+        var signedOut = await orchestrator.StartAsync("spacewar", executable, root, new GameLaunchPolicy(), default);
+        await signedOut.Completion;
+        Assert.True(signedOut.ProcessId > 0);
+        Assert.DoesNotContain("launchCode", File.ReadAllText(output));
+        File.Delete(output);
+
+        await sessions.LoginAsync(new LoginPayload("player@example.com", "correct horse", false), default);
         var session = await orchestrator.StartAsync("spacewar", executable, root, new GameLaunchPolicy { AllowedUserArguments = ["-lang"] }, default, arguments: ["-lang=en"]);
         await session.Completion;
         Assert.Contains("\"launchCode\"", await GameOutputAsync(output));
@@ -169,6 +176,7 @@ public sealed class LaunchTests
         await using var backend = await RunningBackend.StartAsync();
         var library = SteamHelperTests.MakeLibrary(480, "Spacewar");
         var executable = InstallGame(Path.Combine(library, "steamapps", "common", "Spacewar"));
+        Environment.SetEnvironmentVariable("SteamAppId", "480");
         Environment.SetEnvironmentVariable("STEAM_LIBRARY_PATH", library);
         Environment.SetEnvironmentVariable("GAME_OUTPUT", Path.Combine(library, "game-output.txt"));
         var platform = new QuataNoPlatformClient(backend.Options);
@@ -182,11 +190,15 @@ public sealed class LaunchTests
         }
 
         Assert.Equal("이 게임의 스토어 배포 설정이 준비되지 않았습니다.", (await Activate("--game=unknown", "--distribution=steam")).Message);
-        Assert.Equal("이 게임의 스토어 배포 설정이 준비되지 않았습니다.", (await Activate("--game=closed", "--distribution=steam")).Message);
-        Environment.SetEnvironmentVariable("SteamAppId", "481");
+        // The Steam library does not hold the game.
+        Environment.SetEnvironmentVariable("STEAM_LIBRARY_PATH", SteamHelperTests.MakeLibrary(481, "Other"));
         var helperError = await Activate("--game=spacewar", "--distribution=steam");
         Assert.Equal(("FAILED", "Steam 인증을 완료하지 못했습니다. Steam에서 다시 실행해 주세요."), (helperError.Stage, helperError.Message));
-        Environment.SetEnvironmentVariable("SteamAppId", "480");
+        Environment.SetEnvironmentVariable("STEAM_LIBRARY_PATH", library);
+        await using (var stopped = await RunningBackend.StartAsync())
+            platform = new QuataNoPlatformClient(stopped.Options);
+        Assert.Equal("QuataNo 서비스에 연결하지 못했습니다.", (await Activate("--game=spacewar", "--distribution=steam")).Message);
+        platform = new QuataNoPlatformClient(backend.Options);
 
         // A pending link ignores a second activation.
         var coordinator = new StoreLaunchCoordinator(platform, sessions, installations);

@@ -37,7 +37,7 @@ public sealed class GameLaunchSession
         _envelope = envelope;
     }
 
-    public int ProcessId => _process.Id;
+    public int ProcessId { get; private set; }
     public Task Completion { get; private set; } = Task.CompletedTask;
     public event Action<string>? AuthenticationFailed;
 
@@ -56,6 +56,7 @@ public sealed class GameLaunchSession
         try
         {
             if (!process.Start()) throw new InvalidOperationException("게임을 실행하지 못했습니다.");
+            session.ProcessId = process.Id;
         }
         catch
         {
