@@ -1,26 +1,24 @@
-// Stand-in for the Windows registry on machines that are not Windows: each key is a folder under
-// the root that REGISTRY_STANDIN_ROOT names (default ~/.local/share/registry-standin), its values
-// in values.json. Only what the launcher calls; the 32- and 64-bit views share one store.
-using System.Text.Json;
+// Stand-in for the Windows registry on machines that are not Windows, in Mono's on-disk layout so
+// that the Setup (under Mono) and the launcher (under .NET) share one registry: each key is a
+// lower-case folder under the root that REGISTRY_STANDIN_ROOT names (default ~/.mono/registry),
+// its values in values.xml. Only what the launcher calls; the 32- and 64-bit views share one store.
+using System.Xml.Linq;
 
 namespace Microsoft.Win32;
 
-public enum RegistryHive { ClassesRoot = unchecked((int)0x80000000), CurrentUser, LocalMachine, Users, PerformanceData, CurrentConfig }
+public enum RegistryHive { CurrentUser = unchecked((int)0x80000001), LocalMachine }
 
-public enum RegistryView { Default = 0, Registry64 = 0x100, Registry32 = 0x200 }
+public enum RegistryView { Registry64 = 0x100, Registry32 = 0x200 }
 
-public enum RegistryValueKind { Unknown = 0, String = 1, ExpandString = 2, Binary = 3, DWord = 4, MultiString = 7, QWord = 11, None = -1 }
+public enum RegistryValueKind { String = 1 }
 
 public static class Registry
 {
-    public static readonly RegistryKey CurrentUser = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Default);
-    public static readonly RegistryKey LocalMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default);
+    public static readonly RegistryKey CurrentUser = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
 }
 
 public sealed class RegistryKey : IDisposable
 {
-    private sealed record StoredValue(RegistryValueKind Kind, JsonElement Value);
-
     private readonly string _folder;
     private readonly bool _writable;
 
@@ -33,7 +31,7 @@ public sealed class RegistryKey : IDisposable
     private static string Root =>
         Environment.GetEnvironmentVariable("REGISTRY_STANDIN_ROOT") is { Length: > 0 } root
             ? root
-            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "registry-standin");
+            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".mono", "registry");
 
     public static RegistryKey OpenBaseKey(RegistryHive hKey, RegistryView view) =>
         new(Path.Combine(Root, hKey.ToString()), writable: true);
@@ -57,34 +55,31 @@ public sealed class RegistryKey : IDisposable
 
     public object? GetValue(string? name)
     {
-        if (!Values().TryGetValue(name ?? "", out var stored)) return null;
-        return stored.Kind switch
+        var value = Find(Values(), name);
+        return (string?)value?.Attribute("type") switch
         {
-            RegistryValueKind.DWord => stored.Value.GetInt32(),
-            RegistryValueKind.QWord => stored.Value.GetInt64(),
-            _ => stored.Value.GetString(),
+            null => null,
+            "int" => int.Parse(value.Value),
+            "qword" => long.Parse(value.Value),
+            _ => value.Value,
         };
     }
 
     public void SetValue(string? name, object value) =>
-        SetValue(name, value, value is int ? RegistryValueKind.DWord : value is long ? RegistryValueKind.QWord : RegistryValueKind.String);
+        Set(name, value is int ? "int" : value is long ? "qword" : "string", value.ToString()!);
 
-    public void SetValue(string? name, object value, RegistryValueKind valueKind)
-    {
-        var values = WritableValues();
-        values[name ?? ""] = new StoredValue(valueKind, JsonSerializer.SerializeToElement(
-            valueKind is RegistryValueKind.DWord or RegistryValueKind.QWord ? value : value.ToString()));
-        Save(values);
-    }
+    public void SetValue(string? name, object value, RegistryValueKind valueKind) => Set(name, "string", value.ToString()!);
 
     public void DeleteValue(string name, bool throwOnMissingValue)
     {
         var values = WritableValues();
-        if (!values.Remove(name))
+        var value = Find(values, name);
+        if (value is null)
         {
             if (throwOnMissingValue) throw new ArgumentException("No value exists with that name.");
             return;
         }
+        value.Remove();
         Save(values);
     }
 
@@ -92,20 +87,31 @@ public sealed class RegistryKey : IDisposable
     {
     }
 
-    private string ValuesPath => Path.Combine(_folder, "values.json");
+    private string ValuesPath => Path.Combine(_folder, "values.xml");
 
-    private Dictionary<string, StoredValue> Values() =>
-        File.Exists(ValuesPath)
-            ? JsonSerializer.Deserialize<Dictionary<string, StoredValue>>(File.ReadAllText(ValuesPath))!
-            : new Dictionary<string, StoredValue>(StringComparer.OrdinalIgnoreCase);
+    /// <summary>Value names are matched whatever their case, as on Windows.</summary>
+    private static XElement? Find(XElement values, string? name) =>
+        values.Elements("value").FirstOrDefault(value => string.Equals((string?)value.Attribute("name"), name ?? "", StringComparison.OrdinalIgnoreCase));
 
-    private Dictionary<string, StoredValue> WritableValues() =>
-        _writable ? new(Values(), StringComparer.OrdinalIgnoreCase) : throw new UnauthorizedAccessException("Cannot write to the registry key.");
+    private XElement Values() => File.Exists(ValuesPath) ? XElement.Load(ValuesPath) : new XElement("values");
 
-    private void Save(Dictionary<string, StoredValue> values)
+    private XElement WritableValues() =>
+        _writable ? Values() : throw new UnauthorizedAccessException("Cannot write to the registry key.");
+
+    private void Set(string? name, string type, string text)
+    {
+        var values = WritableValues();
+        var value = Find(values, name);
+        if (value is null) values.Add(value = new XElement("value", new XAttribute("name", name ?? "")));
+        value.SetAttributeValue("type", type);
+        value.Value = text;
+        Save(values);
+    }
+
+    private void Save(XElement values)
     {
         Directory.CreateDirectory(_folder);
-        File.WriteAllText(ValuesPath + ".tmp", JsonSerializer.Serialize(values));
+        File.WriteAllText(ValuesPath + ".tmp", values.ToString());
         File.Move(ValuesPath + ".tmp", ValuesPath, overwrite: true);
     }
 }
