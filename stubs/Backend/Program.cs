@@ -67,7 +67,7 @@ public sealed class BackendState
             accessToken = access,
             refreshToken = refresh,
             expiresInSeconds = (int)AccessTokenLifetime.TotalSeconds,
-            account = new { id = accountId, email = (string?)account["email"], displayName = (string?)account["displayName"], avatarVersion = account["avatar"] is null ? null : "1", identities = Array.Empty<object>() },
+            account = new { id = accountId, email = (string?)account["email"], displayName = (string?)account["displayName"], avatarVersion = account["avatar"] is null ? null : "1" },
         };
     }
 }

@@ -58,12 +58,6 @@ public sealed class AuthSessionService
         }
     }
 
-    public void Logout()
-    {
-        _tokens = null;
-        _tokenStore.Delete();
-    }
-
     /// <summary>
     /// Runs the call with the current access token; when the service answers 401 the token is
     /// renewed once and the call repeated.

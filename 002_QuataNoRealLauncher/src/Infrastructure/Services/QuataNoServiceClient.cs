@@ -88,8 +88,7 @@ public sealed class QuataNoServiceClient
         [property: JsonPropertyName("id")] string Id,
         [property: JsonPropertyName("email")] string Email,
         [property: JsonPropertyName("displayName")] string DisplayName,
-        [property: JsonPropertyName("avatarVersion")] string? AvatarVersion,
-        [property: JsonPropertyName("identities")] IReadOnlyList<ApiIdentity>? Identities);
+        [property: JsonPropertyName("avatarVersion")] string? AvatarVersion);
 }
 
 /// <summary>
