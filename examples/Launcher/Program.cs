@@ -19,17 +19,26 @@ var backend = new Uri(Environment.GetEnvironmentVariable("QUATANO_BACKEND") ?? "
 var options = new LauncherOptions(backend, backend, new Uri(backend, "games/"), "1.0.0", AllowInsecureLoopback: true);
 var platform = new QuataNoPlatformClient(options);
 var sessions = new AuthSessionService(new QuataNoServiceClient(options), new RefreshTokenStore());
-if (Environment.GetEnvironmentVariable("QUATANO_EMAIL") is { Length: > 0 } email)
+StoreLaunchArguments? arguments;
+try
 {
-    var account = await sessions.LoginAsync(new LoginPayload(email, Environment.GetEnvironmentVariable("QUATANO_PASSWORD") ?? "", false), default);
-    Console.WriteLine($"signed in: {account.DisplayName}");
+    if (Environment.GetEnvironmentVariable("QUATANO_EMAIL") is { Length: > 0 } email)
+    {
+        var account = await sessions.LoginAsync(new LoginPayload(email, Environment.GetEnvironmentVariable("QUATANO_PASSWORD") ?? "", false), default);
+        Console.WriteLine($"signed in: {account.DisplayName}");
+    }
+    else if (await sessions.RestoreAsync(default))
+    {
+        Console.WriteLine($"restored: {sessions.Account!.DisplayName}");
+    }
+    arguments = StoreLaunchArguments.Parse(args);
 }
-else if (await sessions.RestoreAsync(default))
+catch (Exception exception) when (exception is QuataNoApiException or ArgumentException)
 {
-    Console.WriteLine($"restored: {sessions.Account!.DisplayName}");
+    Console.WriteLine(exception.Message);
+    return 1;
 }
 
-var arguments = StoreLaunchArguments.Parse(args);
 if (arguments is null)
 {
     Console.WriteLine("no store launch arguments");
@@ -47,20 +56,8 @@ if (coordinator.State.Stage == "LINK_REQUIRED")
 }
 if (coordinator.State.Stage != "RUNNING") return 1;
 
-// Waits for the game: the launcher's child processes end with it.
-while (OperatingSystem.IsLinux() && Directory.EnumerateDirectories("/proc").Any(IsChild)) await Task.Delay(500);
-Console.WriteLine("game exited");
+// The launcher keeps running while its game runs, and releases the store grant after the game
+// ends: this stays up until a line arrives on its input.
+Console.WriteLine("launcher running; a line on the input ends it");
+Console.ReadLine();
 return 0;
-
-static bool IsChild(string folder)
-{
-    try
-    {
-        var stat = File.ReadAllText(Path.Combine(folder, "stat"));
-        return int.Parse(stat[(stat.LastIndexOf(')') + 2)..].Split(' ')[1]) == Environment.ProcessId;
-    }
-    catch (Exception exception) when (exception is IOException or FormatException or UnauthorizedAccessException)
-    {
-        return false;
-    }
-}

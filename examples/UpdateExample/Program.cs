@@ -4,8 +4,13 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using QuataNo.RealLauncher.Update;
 
-var work = Path.GetFullPath(args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "quatano-update-example"));
-if (Directory.Exists(work)) Directory.Delete(work, true);
+// A named work folder must be missing or empty; without one, each run gets a new folder.
+var work = args.Length > 0 ? Path.GetFullPath(args[0]) : Directory.CreateTempSubdirectory("quatano-update-example-").FullName;
+if (Directory.Exists(work) && Directory.EnumerateFileSystemEntries(work).Any())
+{
+    Console.WriteLine($"the work folder is not empty: {work}");
+    return 1;
+}
 var installRoot = Path.Combine(work, "install");
 Directory.CreateDirectory(Path.Combine(installRoot, "app"));
 File.WriteAllText(Path.Combine(installRoot, "app", "QuataNoLauncher.exe"), "launcher 1.0.0");
@@ -42,13 +47,14 @@ Console.WriteLine($"manifest: {verified.Manifest.Version} signed by {verified.Ke
 var installed = UpdateStateStore.Read(installRoot, "0.0.0");
 var disposition = LauncherUpdatePolicy.Determine(installed.Version, verified.Manifest);
 Console.WriteLine($"policy: {disposition}");
-if (disposition == LauncherUpdateDisposition.None) return;
+if (disposition == LauncherUpdateDisposition.None) return 0;
 
 var updateRoot = Path.Combine(installRoot, ".update");
 var staging = await client.DownloadAndStageAsync(verified, updateRoot,
     new InlineProgress<UpdateProgress>(progress => Console.WriteLine($"  {progress.Stage} {progress.Percent:0}%")));
 Console.WriteLine($"staged: {staging}");
-var backup = Path.Combine(updateRoot, "backup", installed.Version);
+var backup = Path.Combine(updateRoot, "backups", installed.Version);
 new UpdateTransaction().Apply(installRoot, staging, backup);
 UpdateStateStore.Write(installRoot, new InstalledVersionState(verified.Manifest.Version, verified.Manifest.Channel, DateTimeOffset.UtcNow, installed.Version, backup));
 Console.WriteLine($"applied: {File.ReadAllText(Path.Combine(installRoot, "app", "QuataNoLauncher.exe"))}, version.json {UpdateStateStore.Read(installRoot, "0.0.0").Version}");
+return 0;
