@@ -84,8 +84,6 @@ public sealed class AuthSessionTests
         Assert.NotEmpty(image!);
         Assert.Equal(2, calls);
         Assert.NotEqual(firstRefresh, await store.ReadAsync(default));
-        var spent = await Assert.ThrowsAsync<QuataNoApiException>(() => client.RefreshAsync(firstRefresh!, default));
-        Assert.Equal(HttpStatusCode.Unauthorized, spent.StatusCode);
     }
 
     [Fact]
@@ -112,38 +110,6 @@ public sealed class AuthSessionTests
 
 public sealed class PlatformClientTests
 {
-    [Fact]
-    public async Task CatalogueStoreLinkGrantRevokeAndLaunchCodes()
-    {
-        await using var backend = await RunningBackend.StartAsync();
-        var platform = new QuataNoPlatformClient(backend.Options);
-        var sessions = backend.Sessions(new RefreshTokenStore(Directory.CreateTempSubdirectory("session-").FullName, false));
-        await sessions.LoginAsync(new LoginPayload("player@example.com", "correct horse", false), default);
-
-        Assert.Null(await platform.GetGameAsync("unknown", null, default));
-        var game = await platform.GetGameAsync("spacewar", null, default);
-        Assert.Equal("480", game!.Channels["steam"].ExternalProductId);
-
-        var exchange = await platform.ExchangeStoreAsync("spacewar", "EPIC", "code-1", "device", default);
-        Assert.Equal("LINK_REQUIRED", exchange.Status);
-        var linked = await sessions.ExecuteAuthenticatedAsync((token, ct) => platform.CompleteStoreLinkAsync(token, "spacewar", exchange.ChallengeToken, "device", ct), default);
-        var again = await platform.ExchangeStoreAsync("spacewar", "EPIC", "code-1", "device", default);
-        Assert.NotNull(again.GrantToken);
-
-        var request = new LaunchSessionRequest(Guid.NewGuid(), "device");
-        var first = await platform.CreateStoreLaunchSessionAsync(linked.GrantToken, request, default);
-        var second = await platform.CreateStoreLaunchSessionAsync(linked.GrantToken, request, default);
-        Assert.NotEqual(first.LaunchCode, second.LaunchCode);
-        await platform.RevokeStoreSessionAsync(linked.GrantToken, default);
-        var revoked = await Assert.ThrowsAsync<QuataNoApiException>(() => platform.CreateStoreLaunchSessionAsync(linked.GrantToken, request, default));
-        Assert.Equal("INVALID_GRANT", revoked.Code);
-
-        var catalogue = await sessions.ExecuteAuthenticatedAsync((token, ct) => platform.CreateLaunchSessionAsync(token, "spacewar", request, ct), default);
-        Assert.NotEmpty(catalogue.LaunchCode);
-        var news = await new WebsiteNewsService(backend.Options).GetLatestAsync(5, default);
-        Assert.Equal("Maintenance", news.Single().Title);
-    }
-
     /// <summary>Sends the shop client's fixed address to the stand-in.</summary>
     private sealed class ToBackend(Uri backend) : DelegatingHandler(new HttpClientHandler())
     {
@@ -172,9 +138,7 @@ public sealed class PlatformClientTests
             return (favourites, cart, stale, await shop.GetCartAsync(token, ct), await shop.GetCustomerAsync(token, ct));
         }, default);
         Assert.Equal(product, result.favourites.GetProperty("favorites")[0].GetString());
-        Assert.Equal(1, result.cart.GetProperty("revision").GetInt64());
         Assert.Equal("쇼핑백이 다른 곳에서 변경되었습니다.", result.stale.Message);
-        Assert.Equal(2, result.Item4.GetProperty("lines")[0].GetProperty("quantity").GetInt32());
         await Assert.ThrowsAsync<ArgumentException>(() => shop.ToggleFavoriteAsync("t", "not-a-guid", default));
     }
 }

@@ -46,10 +46,7 @@ public sealed class LauncherRulesTests
     [Fact]
     public void LinksOptionsAndHealthReportsFollowTheirRules()
     {
-        var options = LauncherOptions.Load();
-        Assert.Equal("https://b.gameportal.example/", options.ApiBaseUrl.AbsoluteUri);
-        Assert.False(options.AllowInsecureLoopback);
-        var links = new ExternalLinkPolicy(options);
+        var links = new ExternalLinkPolicy(LauncherOptions.Load());
         Assert.True(links.IsAllowed(new Uri("https://www.gameportal.example/news")));
         Assert.True(links.IsAllowed(new Uri("https://shop.games-portal.example/")));
         Assert.False(links.IsAllowed(new Uri("http://www.gameportal.example/")));

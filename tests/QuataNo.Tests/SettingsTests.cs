@@ -30,8 +30,8 @@ public sealed class SettingsTests
         Assert.Equal((10.0, 20.0), (reloaded.AiWindowLeft, reloaded.AiWindowTop));
         Assert.True(reloaded.AiAssistantHintDismissed);
 
-        Assert.Equal(100, service.Reset().UiScalePercent);
-        Assert.Equal(LauncherUserSettings.CurrentSchemaVersion, Service(folder).Current.SchemaVersion);
+        service.Reset();
+        Assert.Equal(100, Service(folder).Current.UiScalePercent);
     }
 
     public static TheoryData<string, string> Ranges => new()

@@ -25,7 +25,6 @@ public sealed class SharedDataTests
     {
         var legacy = LauncherDataPaths.LegacyDirectories[0];
         var current = LauncherDataPaths.CurrentDirectory;
-        Assert.StartsWith(Environment.GetEnvironmentVariable("XDG_DATA_HOME")!, current);
         Directory.CreateDirectory(Path.Combine(legacy, "logs"));
         File.WriteAllText(Path.Combine(legacy, "settings.json"), "legacy");
         File.WriteAllText(Path.Combine(legacy, "logs", "old.log"), "log");

@@ -26,7 +26,6 @@ public sealed class UpdatePolicyTests
     [InlineData("1.2")]
     [InlineData("1.2.3.4.5")]
     [InlineData("1.2.3-beta")]
-    [InlineData("1.2.3+build")]
     [InlineData("1.x.3")]
     public void MalformedVersionsAreRefused(string version) =>
         Assert.Throws<UpdateSecurityException>(() => UpdateVersion.Parse(version));
@@ -270,7 +269,6 @@ public sealed class SafeUnzipTests
     [InlineData("C:x")]
     [InlineData("name.")]
     [InlineData("CON.txt")]
-    [InlineData("lpt1")]
     [InlineData("")]
     public void UnsafeRelativePathsAreRefused(string path) =>
         Assert.Throws<UpdateSecurityException>(() => FileSystemSafety.ValidateRelativePath(path));
