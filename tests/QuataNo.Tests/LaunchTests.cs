@@ -195,10 +195,12 @@ public sealed class LaunchTests
         var helperError = await Activate("--game=spacewar", "--distribution=steam");
         Assert.Equal(("FAILED", "Steam 인증을 완료하지 못했습니다. Steam에서 다시 실행해 주세요."), (helperError.Stage, helperError.Message));
         Environment.SetEnvironmentVariable("STEAM_LIBRARY_PATH", library);
+        QuataNoPlatformClient unreachable;
         await using (var stopped = await RunningBackend.StartAsync())
-            platform = new QuataNoPlatformClient(stopped.Options);
-        Assert.Equal("QuataNo 서비스에 연결하지 못했습니다.", (await Activate("--game=spacewar", "--distribution=steam")).Message);
-        platform = new QuataNoPlatformClient(backend.Options);
+            unreachable = new QuataNoPlatformClient(stopped.Options);
+        var offline = new StoreLaunchCoordinator(unreachable, sessions, installations);
+        await offline.ActivateAsync(StoreLaunchArguments.Parse(["--game=spacewar", "--distribution=steam"])!);
+        Assert.Equal("QuataNo 서비스에 연결하지 못했습니다.", offline.State.Message);
 
         // A pending link ignores a second activation.
         var coordinator = new StoreLaunchCoordinator(platform, sessions, installations);
