@@ -30,6 +30,12 @@ public sealed class SettingsTests
         Assert.Equal((10.0, 20.0), (reloaded.AiWindowLeft, reloaded.AiWindowTop));
         Assert.True(reloaded.AiAssistantHintDismissed);
 
+        // An install folder that can't be reached at start (a file now stands in its place) keeps every saved setting.
+        Directory.Delete(install);
+        File.WriteAllText(install, "");
+        Assert.Equal((120, install), (Service(folder).Current.UiScalePercent, Service(folder).Current.DefaultInstallDirectory));
+        File.Delete(install);
+
         service.Reset();
         Assert.Equal(100, Service(folder).Current.UiScalePercent);
     }

@@ -267,7 +267,7 @@ public sealed class LauncherSettingsService
             var loaded = JsonSerializer.Deserialize<LauncherUserSettings>(json, JsonOptions);
             // Out-of-range values throw ArgumentException, and the catch below turns that into
             // full defaults, not partial ones.
-            return loaded is null ? LauncherUserSettings.Defaults() : ValidateAndNormalize(loaded);
+            return loaded is null ? LauncherUserSettings.Defaults() : ValidateAndNormalize(loaded, probeInstallDirectory: false);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException or ArgumentException)
         {
@@ -291,7 +291,7 @@ public sealed class LauncherSettingsService
     /// Throws ArgumentException on any value out of range. It also stamps the current schema
     /// version and drops any window position that is missing an axis or isn't finite.
     /// </summary>
-    private static LauncherUserSettings ValidateAndNormalize(LauncherUserSettings settings)
+    private static LauncherUserSettings ValidateAndNormalize(LauncherUserSettings settings, bool probeInstallDirectory = true)
     {
         var language = settings.Language switch
         {
@@ -326,7 +326,7 @@ public sealed class LauncherSettingsService
             throw new ArgumentException("동시 다운로드 개수는 1개에서 4개 사이여야 합니다.");
         }
 
-        var installDirectory = ValidateInstallDirectory(settings.DefaultInstallDirectory);
+        var installDirectory = ValidateInstallDirectory(settings.DefaultInstallDirectory, probeInstallDirectory);
         // A position is kept only as a pair. For example Left=10 with Top=null clears both.
         var hasAiWindowPlacement = settings.AiWindowLeft is { } aiLeft
             && settings.AiWindowTop is { } aiTop
@@ -362,9 +362,10 @@ public sealed class LauncherSettingsService
 
     /// <summary>
     /// Has side effects: creates the directory and writes and deletes a probe file to prove the
-    /// folder is writable. IO errors pass up to the caller.
+    /// folder is writable. IO errors pass up to the caller. Load skips the probe, so a saved folder
+    /// on a drive that is not connected at start keeps the other settings.
     /// </summary>
-    public static string ValidateInstallDirectory(string? value)
+    public static string ValidateInstallDirectory(string? value, bool probeWritable = true)
     {
         if (string.IsNullOrWhiteSpace(value))
         {
@@ -383,6 +384,11 @@ public sealed class LauncherSettingsService
                 StringComparison.OrdinalIgnoreCase))
         {
             throw new ArgumentException("드라이브 루트는 게임 설치 위치로 사용할 수 없습니다.");
+        }
+
+        if (!probeWritable)
+        {
+            return normalized.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         }
 
         Directory.CreateDirectory(normalized);
