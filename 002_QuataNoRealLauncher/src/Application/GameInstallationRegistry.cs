@@ -1,5 +1,6 @@
 using QuataNo.RealLauncher.Shared;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 namespace QuataNo.RealLauncher.Application;
 public sealed record RegisteredGameInstallation(string GameKey, string Title, string Root);
 
@@ -9,6 +10,7 @@ public sealed class GameInstallationRegistry
     private sealed class RegistryData
     {
         public Dictionary<string, RegisteredGameInstallation> Games { get; set; } = new(StringComparer.Ordinal);
+        [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
         public HashSet<string> Libraries { get; set; } = new(StringComparer.OrdinalIgnoreCase);
     }
 
