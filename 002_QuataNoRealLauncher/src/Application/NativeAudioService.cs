@@ -187,7 +187,18 @@ public sealed class NativeAudioService : IDisposable
             DesiredLatency = 120,
             NumberOfBuffers = 3
         };
-        _output.Init(_mixer.ToWaveProvider());
+        try
+        {
+            _output.Init(_mixer.ToWaveProvider());
+        }
+        catch
+        {
+            // Without a usable device the output is released and cleared, so a later call tries
+            // again instead of skipping setup.
+            _output.Dispose();
+            _output = null;
+            throw;
+        }
         _output.Play();
         // The process only gets an audio session once playback has started, so attaching has to
         // come after Play.
