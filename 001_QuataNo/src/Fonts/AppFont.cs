@@ -23,7 +23,7 @@ internal static class AppFont
     {
         EnsureLoaded();
         var family = _family
-            ?? SystemFonts.MessageBoxFont?.FontFamily
+            ??= SystemFonts.MessageBoxFont?.FontFamily
             ?? FontFamily.GenericSansSerif;
 
         // Some families lack a requested style such as bold, and the Font constructor throws

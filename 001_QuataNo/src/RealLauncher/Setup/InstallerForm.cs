@@ -395,12 +395,13 @@ internal sealed class InstallerForm : Form
     }
 
     /// <summary>
-    /// The message box shows the exception text; the status line shows a fixed failure text.
+    /// The message box shows the exception text; the status line says whether the install or, once
+    /// installed, the launch failed.
     /// </summary>
     private void ShowError(Exception exception)
     {
         _statusLabel.ForeColor = Color.FromArgb(255, 148, 143);
-        _statusLabel.Text = "설치를 완료하지 못했습니다.";
+        _statusLabel.Text = _installed ? "런처를 실행하지 못했습니다." : "설치를 완료하지 못했습니다.";
         MessageBox.Show(
             exception.Message,
             Text,
