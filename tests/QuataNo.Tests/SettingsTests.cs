@@ -33,7 +33,8 @@ public sealed class SettingsTests
         // An install folder that can't be reached at start (a file now stands in its place) keeps every saved setting.
         Directory.Delete(install);
         File.WriteAllText(install, "");
-        Assert.Equal((120, install), (Service(folder).Current.UiScalePercent, Service(folder).Current.DefaultInstallDirectory));
+        var offline = Service(folder).Current;
+        Assert.Equal((120, install), (offline.UiScalePercent, offline.DefaultInstallDirectory));
         File.Delete(install);
 
         service.Reset();
