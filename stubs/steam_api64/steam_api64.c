@@ -1,6 +1,6 @@
 /*
  * Stand-in for the Steam client's steam_api64 library, for machines without a running Steam
- * client. Built into a file named steam_api64.dll beside the Steam ticket helper (004_part).
+ * client. Built into a file named steam_api64.dll beside the Steam ticket helper (QuataNo.RealLauncher.SteamAuth).
  * Only the flat functions the helper declares:
  * - init needs SteamAppId in the environment; the user is always logged on;
  * - an app's install folder is read from the Steam library folder that STEAM_LIBRARY_PATH names
