@@ -8,8 +8,7 @@ using System.Threading.Tasks;
 
 // Exit code 0 means the ticket was printed, 1 means a Steam step failed, and 2 means the argument
 // was not one nonzero app number.
-int Exit = await Run(args).ConfigureAwait(false);
-return Exit;
+return await Run(args).ConfigureAwait(false);
 
 static async Task<int> Run(string[] args)
 {
@@ -26,8 +25,7 @@ static async Task<int> Run(string[] args)
     bool initialized = false;
     try
     {
-        var resolver = new DllImportResolver(Resolve);
-        NativeLibrary.SetDllImportResolver(typeof(Steam).Assembly, resolver);
+        NativeLibrary.SetDllImportResolver(typeof(Steam).Assembly, Resolve);
 
         var error = new StringBuilder(1024);
         if (Steam.SteamAPI_InitFlat(error) != 0)
@@ -100,10 +98,9 @@ static async Task<int> Run(string[] args)
         await Console.Out.WriteLineAsync(JsonSerializer.Serialize(new { ticket = encoded, installPath = recorded }));
         await Console.Out.FlushAsync();
 
-        var readTask = Task.Run(() => Console.In.ReadLineAsync());
         // A launcher reply or a 45-second wait keeps the ticket uncancelled; if the wait times
         // out, the catch prints an error after the JSON line.
-        await readTask.WaitAsync(TimeSpan.FromSeconds(45));
+        await Task.Run(() => Console.In.ReadLineAsync()).WaitAsync(TimeSpan.FromSeconds(45));
         return 0;
     }
     catch

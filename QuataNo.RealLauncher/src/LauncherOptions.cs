@@ -20,11 +20,7 @@ public sealed record LauncherOptions(
     /// </summary>
     public static LauncherOptions Load()
     {
-        var apiBaseUrl = ApiBaseUrlValue;
-        var websiteUrl = WebsiteUrlValue;
-        var gameManifestBaseUrl = GameManifestBaseUrlValue;
-
-        if (!Uri.TryCreate(apiBaseUrl, UriKind.Absolute, out var api))
+        if (!Uri.TryCreate(ApiBaseUrlValue, UriKind.Absolute, out var api))
         {
             throw new InvalidOperationException("QuataNo Backend API 주소가 올바르지 않습니다.");
         }
@@ -49,7 +45,7 @@ public sealed record LauncherOptions(
         }
 
         if (
-            !Uri.TryCreate(websiteUrl, UriKind.Absolute, out var website)
+            !Uri.TryCreate(WebsiteUrlValue, UriKind.Absolute, out var website)
             || website.Scheme != Uri.UriSchemeHttps
         )
         {
@@ -57,7 +53,7 @@ public sealed record LauncherOptions(
         }
 
         if (
-            !Uri.TryCreate(gameManifestBaseUrl, UriKind.Absolute, out var games)
+            !Uri.TryCreate(GameManifestBaseUrlValue, UriKind.Absolute, out var games)
             || games.Scheme != Uri.UriSchemeHttps
         )
         {

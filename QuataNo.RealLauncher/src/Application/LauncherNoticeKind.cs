@@ -1,9 +1,3 @@
-using System.Collections.Concurrent;
-using System.Net.Http.Json;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using QuataNo.RealLauncher.Update;
-
 namespace QuataNo.RealLauncher.Application;
 
 /// <summary>

@@ -10,7 +10,7 @@ namespace QuataNo.RealLauncher.Application
         /// Stored alongside the other values so a stored copy can be told apart from a later
         /// layout.
         /// </summary>
-        public int SchemaVersion { get; init; } = 1;
+        public int SchemaVersion { get; init; } = CurrentSchemaVersion;
 
         public bool RunAtWindowsStartup { get; init; } = false;
 

@@ -1,5 +1,4 @@
 using System;
-using QuataNo.RealLauncher.Presentation;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
@@ -138,7 +137,7 @@ namespace QuataNo.RealLauncher.Presentation
 
         private static ToolStripMenuItem CreateItem(string text, Image image, EventHandler onClick)
         {
-            var item = new ToolStripMenuItem(text, image, onClick)
+            return new ToolStripMenuItem(text, image, onClick)
             {
                 AutoSize = false,
                 Width = 320,
@@ -148,7 +147,6 @@ namespace QuataNo.RealLauncher.Presentation
                 Margin = new Padding(0, 1, 0, 1),
                 Padding = new Padding(18, 5, 20, 5),
             };
-            return item;
         }
 
         private static GraphicsPath RoundedRectangle(Rectangle bounds, int radius)

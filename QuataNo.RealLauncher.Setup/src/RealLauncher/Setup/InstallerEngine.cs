@@ -220,9 +220,8 @@ internal static class InstallerEngine
         // The shortcut is created through the WScript.Shell COM object with late binding, so no
         // interop assembly is needed.
         var shellType = Type.GetTypeFromProgID("WScript.Shell") ?? throw new InvalidOperationException("Windows 바로가기 기능을 사용할 수 없습니다.");
-        var shell = Activator.CreateInstance(shellType) ?? throw new InvalidOperationException("Windows 바로가기 기능을 시작할 수 없습니다.");
-        dynamic dynamicShell = shell;
-        dynamic shortcut = dynamicShell.CreateShortcut(shortcutPath);
+        dynamic shell = Activator.CreateInstance(shellType) ?? throw new InvalidOperationException("Windows 바로가기 기능을 시작할 수 없습니다.");
+        dynamic shortcut = shell.CreateShortcut(shortcutPath);
         shortcut.TargetPath = targetPath;
         shortcut.WorkingDirectory = workingDirectory;
         shortcut.Description = description;

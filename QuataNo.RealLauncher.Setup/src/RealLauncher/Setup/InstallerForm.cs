@@ -105,7 +105,7 @@ internal sealed class InstallerForm : Form
         AttachWindowDrag(titleIcon);
         AttachWindowDrag(titleLabel);
         titleBar.Controls.AddRange(
-            (Control[])[titleIcon, titleLabel, titleMinimizeButton, titleCloseButton]);
+            [titleIcon, titleLabel, titleMinimizeButton, titleCloseButton]);
         shell.Controls.Add(titleBar);
 
         // Not docked, so it starts below the 42 px title bar and takes its size from the shell.
@@ -224,7 +224,7 @@ internal sealed class InstallerForm : Form
         _closeButton.Click += (_, _) => Close();
 
         panel.Controls.AddRange(
-            (Control[])[
+            [
                 eyebrow,
                 title,
                 installPathLabel,

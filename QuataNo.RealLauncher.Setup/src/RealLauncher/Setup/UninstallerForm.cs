@@ -91,7 +91,7 @@ internal sealed class UninstallerForm : Form
         titleCloseButton.Location = new Point(632, 0);
         titleCloseButton.Click += (_, _) => Close();
         titleBar.Controls.AddRange(
-            (Control[])[titleIcon, titleLabel, minimizeButton, titleCloseButton]);
+            [titleIcon, titleLabel, minimizeButton, titleCloseButton]);
         shell.Controls.Add(titleBar);
         AttachWindowDrag(titleBar);
         AttachWindowDrag(titleIcon);
@@ -202,7 +202,7 @@ internal sealed class UninstallerForm : Form
             Color.FromArgb(183, 61, 62);
         _removeButton.Click += (_, _) => BeginRemoval();
         panel.Controls.AddRange(
-            (Control[])[
+            [
                 eyebrow,
                 title,
                 installLabel,

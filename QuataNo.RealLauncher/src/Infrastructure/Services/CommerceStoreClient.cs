@@ -60,13 +60,13 @@ public sealed class CommerceStoreClient
     {
         // Revision must fit 0 to 2^53 - 1, the largest integer a double holds exactly. "add" needs
         // a quantity of 1 to 99, while "set" also allows 0.
-        var badType = action.Type is not ("add" or "set") ||
+        var invalidAction = action.Type is not ("add" or "set") ||
                       !Guid.TryParseExact(action.RequestId, "D", out _) ||
                       action.Revision is < 0 or > 9007199254740991 ||
                       action.Line is null ||
                       action.Quantity < (action.Type == "add" ? 1 : 0) ||
                       action.Quantity > 99;
-        if (badType)
+        if (invalidAction)
             throw new ArgumentException("쇼핑백 요청 형식을 확인해 주세요.");
         // Line is known to be non-null here because the combined check above rejects a null line.
         ValidateProductId(action.Line!.Id);
