@@ -1,8 +1,3 @@
-using System.Net.Http;
-using System.Security.Cryptography;
-using QuataNo.RealLauncher.Infrastructure.Platform;
-using QuataNo.RealLauncher.Shared;
-using QuataNo.RealLauncher.Update;
 namespace QuataNo.RealLauncher.Application;
 
 /// <summary>
